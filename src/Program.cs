@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Text;
 using System.IO;
-using DigitalSignatureBind;
 
 namespace DigitalSignatureWrapper
 {
@@ -44,9 +43,10 @@ namespace DigitalSignatureWrapper
                 // and the loop waits for the next frame.
                 if (GetMessage(ref terminate))
                 {
-                    JObject returnMessage = CallMethod();
-                    // The reply carries the caller's id so the page can match replies to requests;
-                    // the op result itself never sets it.
+                    // An op with no result (HabilitarMensajes, DeshabilitarMensajes) is answered
+                    // with an empty object. The reply carries the caller's id so the page can match
+                    // replies to requests; the op result itself never sets it.
+                    JObject returnMessage = CallMethod() ?? new JObject();
                     returnMessage["id"] = inMessage["id"];
                     SendMessage(returnMessage);
                 }

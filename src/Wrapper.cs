@@ -121,9 +121,8 @@ namespace DigitalSignatureWrapper
             {
                 iVal = DeserializeValor(args["cadena"]);
             }
-            // This overload is called with the default type "null", so outParams.valor is always
-            // written as null and whatever ObtenerInfoToken stored in iVal is not returned.
-            return SerializeResponse(gestp11.ObtenerInfoToken(iVal), iVal);
+            // outParams.valor carries the text that ObtenerInfoToken stored in iVal.
+            return SerializeResponse(gestp11.ObtenerInfoToken(iVal), iVal, "string");
         }
 
         /// <summary>
@@ -1077,15 +1076,15 @@ namespace DigitalSignatureWrapper
         }
 
         /// <summary>
-        /// Each element is expected to be an object with the fields read by DeserializeInfoToken.
+        /// Each value of the object is expected to be an object with the fields read by DeserializeInfoToken.
         /// </summary>
         public static InfoTokens DeserializeInfoTokens(JObject jInfotokens)
         {
             InfoTokens infotokens = new InfoTokens();
 
-            while(jInfotokens.HasValues)
+            foreach (JProperty jInfotoken in jInfotokens.Properties())
             {
-                infotokens.Add(DeserializeInfoToken((JObject) jInfotokens.Next) );
+                infotokens.Add(DeserializeInfoToken((JObject) jInfotoken.Value) );
             }
 
             return infotokens;
