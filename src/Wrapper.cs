@@ -867,8 +867,8 @@ namespace DigitalSignatureWrapper
             result.Add("notvalidodesde", (bool)((IFiltro2)filtro).notvalidodesde);
             result.Add("notvalidohasta", (bool)((IFiltro2)filtro).notvalidohasta);
 
-            // Each value is read with the argument false. Note that the output key is
-            // "numeroserie", while DeserializeFiltro reads the input key "numerodeserie".
+            // Each value is read with the argument false. The output key "numeroserie" is the one
+            // that DeserializeFiltro reads.
             result.Add("asunto", (string)filtro.get_asunto(false));
             result.Add("emisor", (string)filtro.get_emisor(false));
             result.Add("numeroserie", (string)filtro.get_numeroserie(false));
@@ -1020,7 +1020,7 @@ namespace DigitalSignatureWrapper
 
                 filtro.set_numeroserie(
                 CheckValue(jFiltro["notnumerodeserie"]) ? (bool)jFiltro["notnumerodeserie"] : false,
-                    (string)jFiltro["numerodeserie"]
+                    (string)jFiltro["numeroserie"]
                     );
 
                 filtro.set_politica(
@@ -1107,9 +1107,9 @@ namespace DigitalSignatureWrapper
         public static certificado DeserializeCertificado(JToken jCertificado)
         {
             // Otra forma de crear objetos desde C#
-            Type certType = Type.GetTypeFromCLSID(new Guid("601C5A58-8AF3-45DA-B452-EECC4D4CD495"));
-            // The object is created through COM from its CLSID. If that type is not registered,
-            // GetTypeFromCLSID or CreateInstance fails here.
+            Type certType = Type.GetTypeFromCLSID(new Guid("601C5A58-8AF3-45DA-B452-EECC4D4CD495")) ?? typeof(certificado);
+            // The object is created through COM from its CLSID. Where there is no COM (Linux)
+            // GetTypeFromCLSID gives null, and the certificado class is created instead.
             object certObj = Activator.CreateInstance(certType);
             certificado cert = certObj as certificado;
 

@@ -227,6 +227,8 @@ namespace indratoken
         {
             return ConBarra("GenerarParClavesRSA", () =>
             {
+                // Parámetros de salida: vacíos hasta que haya respuesta
+                pkcs1.valor = pkcs1firmado.valor = null;
                 ISession s = Sesion();
                 (IObjectHandle privada, RSA publica) = GenerarPar(s, nbits, etiqueta, exportable);
                 byte[] der = publica.ExportRSAPublicKey();
@@ -272,6 +274,7 @@ namespace indratoken
         {
             return ConBarra("GenerarParClavesRSAPkcs10", () =>
             {
+                pkcs10.valor = null;
                 ISession s = Sesion();
                 X500DistinguishedName nombre = new X500DistinguishedName(asunto);
                 (IObjectHandle privada, RSA publica) = GenerarPar(s, nbits, etiqueta, exportable);
@@ -426,6 +429,7 @@ namespace indratoken
         {
             return Ejecutar(() =>
             {
+                numero.valor = 0;
                 ISession s = Sesion();
                 List<CertToken> certs = Certificados(s);
                 foreach (CertToken c in certs)
