@@ -654,11 +654,9 @@ namespace DigitalSignatureWrapper
 
             if (args.HasValues)
             {
-                // Unlike the keyed methods, this reads the values of the first property in args,
+                // Unlike the keyed methods, this reads the value of the first property in args,
                 // whatever its name, so the order of properties matters.
-                IEnumerator<object> obj = args[0].Values<object>().GetEnumerator();
-                certificado = (string)obj.Current;
-                obj.MoveNext();
+                certificado = (string)args.Properties().First().Value;
 
             }
             return SerializeResponse(gestp11.CertCifradoOutlook(certificado));
@@ -676,9 +674,7 @@ namespace DigitalSignatureWrapper
             {
                 // As in CertCifradoOutlook, only the first property of args is read, by position
                 // and not by name.
-                IEnumerator<object> obj = args[0].Values<object>().GetEnumerator();
-                activarBloqueo = (bool)obj.Current;
-                obj.MoveNext();
+                activarBloqueo = (bool)args.Properties().First().Value;
 
             }
             return SerializeResponse(gestp11.BloquearExtraerSmartCard(activarBloqueo));
