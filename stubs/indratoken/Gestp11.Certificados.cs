@@ -39,6 +39,14 @@ namespace indratoken
             return fecha.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// El CKA_ID del objeto (vacío si no tiene).
+        /// </summary>
+        private static byte[] Id(ISession s, IObjectHandle objeto)
+        {
+            return s.GetAttributeValue(objeto, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray() ?? new byte[0];
+        }
+
         private static X509Certificate2 LeerCertificado(string base64)
         {
             return X509CertificateLoader.LoadCertificate(Convert.FromBase64String(base64));
@@ -295,7 +303,7 @@ namespace indratoken
                 Atributos.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
                 Atributos.Create(CKA.CKA_MODULUS, modulo)
             }).FirstOrDefault();
-            return clave == null ? SHA1.HashData(modulo) : s.GetAttributeValue(clave, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray();
+            return clave == null ? SHA1.HashData(modulo) : Id(s, clave);
         }
 
         private static void GuardarCert(ISession s, X509Certificate2 x, byte[] id)
@@ -409,9 +417,9 @@ namespace indratoken
         #region Borrado
 
         /// <summary>
-        /// Claves (privadas y públicas) del token con ese CKA_ID.
+        /// Claves (privadas y públicas) del token que cumplen el criterio.
         /// </summary>
-        private static List<IObjectHandle> Claves(ISession s, CKA atributo, object valor)
+        private static List<IObjectHandle> Claves(ISession s, IObjectAttribute criterio)
         {
             List<IObjectHandle> claves = new List<IObjectHandle>();
             foreach (CKO clase in new[] { CKO.CKO_PRIVATE_KEY, CKO.CKO_PUBLIC_KEY })
@@ -419,7 +427,7 @@ namespace indratoken
                 claves.AddRange(s.FindAllObjects(new List<IObjectAttribute>
                 {
                     Atributos.Create(CKA.CKA_CLASS, clase),
-                    valor is string texto ? Atributos.Create(atributo, texto) : Atributos.Create(atributo, (byte[])valor)
+                    criterio
                 }));
             }
             return claves;
@@ -437,7 +445,7 @@ namespace indratoken
                     s.DestroyObject(c.objeto);
                     if (borrarclaves && c.id.Length > 0)
                     {
-                        foreach (IObjectHandle clave in Claves(s, CKA.CKA_ID, c.id)) s.DestroyObject(clave);
+                        foreach (IObjectHandle clave in Claves(s, Atributos.Create(CKA.CKA_ID, c.id))) s.DestroyObject(clave);
                     }
                 }
                 numero.valor = certs.Count;
@@ -461,13 +469,12 @@ namespace indratoken
             {
                 ISession s = Sesion();
                 List<string> ids = s.FindAllObjects(new List<IObjectAttribute> { Atributos.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE) })
-                    .Select(h => Convert.ToHexString(s.GetAttributeValue(h, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray() ?? new byte[0]))
+                    .Select(h => Convert.ToHexString(Id(s, h)))
                     .ToList();
                 int borradas = 0;
-                foreach (IObjectHandle clave in Claves(s, CKA.CKA_LABEL, etiqueta ?? ""))
+                foreach (IObjectHandle clave in Claves(s, Atributos.Create(CKA.CKA_LABEL, etiqueta ?? "")))
                 {
-                    byte[] id = s.GetAttributeValue(clave, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray() ?? new byte[0];
-                    if (!ids.Contains(Convert.ToHexString(id)))
+                    if (!ids.Contains(Convert.ToHexString(Id(s, clave))))
                     {
                         s.DestroyObject(clave);
                         borradas++;
@@ -505,11 +512,10 @@ namespace indratoken
                 Atributos.Create(CKA.CKA_VALUE, x.RawData)
             }).FirstOrDefault();
             if (h == null) return false;
-            byte[] id = s.GetAttributeValue(h, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray();
             return s.FindAllObjects(new List<IObjectAttribute>
             {
                 Atributos.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
-                Atributos.Create(CKA.CKA_ID, id)
+                Atributos.Create(CKA.CKA_ID, Id(s, h))
             }).Count > 0;
         }
 

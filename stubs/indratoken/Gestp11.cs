@@ -134,7 +134,7 @@ namespace indratoken
                     {
                         continue;
                     }
-                    ISlot encontrado = Presentes().FirstOrDefault(s => Info(s).numeroserie == numeroserie);
+                    ISlot encontrado = Primero(t => t.numeroserie == numeroserie);
                     if (encontrado != null)
                     {
                         Seleccionar(encontrado);
@@ -191,6 +191,14 @@ namespace indratoken
             return (string.IsNullOrEmpty(fabricante) || t.fabricante.StartsWith(fabricante))
                 && (string.IsNullOrEmpty(modelo) || t.modelo.StartsWith(modelo))
                 && (string.IsNullOrEmpty(etiqueta) || t.etiqueta.StartsWith(etiqueta));
+        }
+
+        /// <summary>
+        /// El primer token presente que cumple la condición, o null.
+        /// </summary>
+        private ISlot Primero(Func<InfoToken, bool> cumple)
+        {
+            return Presentes().FirstOrDefault(s => cumple(Info(s)));
         }
 
         private void CerrarSesion()
@@ -272,14 +280,8 @@ namespace indratoken
         {
             return Ejecutar(() =>
             {
-                ISlot encontrado = Presentes().FirstOrDefault(s =>
-                {
-                    InfoToken t = Info(s);
-                    return Coincide(t, fabricante, modelo, etiqueta)
-                        && (!soloInicializados || (t.flags & CKF.CKF_TOKEN_INITIALIZED) != 0);
-                });
-                if (encontrado == null) throw Fallo(CKR.CKR_TOKEN_NOT_PRESENT);
-                Seleccionar(encontrado);
+                Seleccionar(Primero(t => Coincide(t, fabricante, modelo, etiqueta)
+                    && (!soloInicializados || (t.flags & CKF.CKF_TOKEN_INITIALIZED) != 0)) ?? throw Fallo(CKR.CKR_TOKEN_NOT_PRESENT));
                 return true;
             }, false);
         }
@@ -289,15 +291,9 @@ namespace indratoken
             return Ejecutar(() =>
             {
                 List<InfoToken> lista = (filtros ?? new InfoTokens()).ToList();
-                ISlot encontrado = Presentes().FirstOrDefault(s =>
-                {
-                    InfoToken t = Info(s);
-                    return lista.Count == 0 || lista.Any(f => Coincide(t, f.fabricante, f.modelo, f.etiqueta)
-                        && (string.IsNullOrEmpty(f.numeroserie) || t.numeroserie.StartsWith(f.numeroserie))
-                        && (t.flags & f.flags) == f.flags);
-                });
-                if (encontrado == null) throw Fallo(CKR.CKR_TOKEN_NOT_PRESENT);
-                Seleccionar(encontrado);
+                Seleccionar(Primero(t => lista.Count == 0 || lista.Any(f => Coincide(t, f.fabricante, f.modelo, f.etiqueta)
+                    && (string.IsNullOrEmpty(f.numeroserie) || t.numeroserie.StartsWith(f.numeroserie))
+                    && (t.flags & f.flags) == f.flags)) ?? throw Fallo(CKR.CKR_TOKEN_NOT_PRESENT));
                 return true;
             }, false);
         }
