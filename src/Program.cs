@@ -66,11 +66,10 @@ namespace DigitalSignatureWrapper
             {
                 // Read length of message to be read
                 Byte[] lenBytes = new Byte[4];
-                // The body is read into this fixed buffer, which caps one request at 10240 bytes.
-                Byte[] inBytes = new Byte[10240];
 
-                // The first four bytes are the length header.
-                int byteCount = stdin.Read(inBytes, 0, 4);
+                // The first four bytes are the length header; the pipe may hand them over in
+                // pieces, so reading goes on until all four are in or the input ends.
+                int byteCount = stdin.ReadAtLeast(lenBytes, 4, false);
 
                 // Zero bytes means the other end closed standard input, the normal way to stop the
                 // helper.
@@ -88,12 +87,13 @@ namespace DigitalSignatureWrapper
                 CustomLogger.traceSimpleLog("Extrayendo longitud mensaje JSON ...");
                 // Reads the length in host byte order, matching BitConverter.GetBytes in
                 // SendMessage. For example, header bytes 2A 00 00 00 give 42.
-                int totBytes = BitConverter.ToInt32(inBytes, 0);
+                int totBytes = BitConverter.ToInt32(lenBytes, 0);
                 CustomLogger.traceSimpleLog("Longitud mensaje JSON en cabecera: " + totBytes);
 
-                // A single Read is expected to return the whole body; the check below rejects a
-                // frame whose count differs from the header.
-                byteCount = stdin.Read(inBytes, 0, totBytes);
+                // The body is read into a buffer of the length in the header, over as many reads
+                // as the pipe needs; the check below rejects a frame cut short by the end of input.
+                Byte[] inBytes = new Byte[totBytes];
+                byteCount = stdin.ReadAtLeast(inBytes, totBytes, false);
                 CustomLogger.traceSimpleLog("Longitud mensaje JSON en entrada: " + byteCount);
 
                 // An empty body is refused as well, since no JSON object can be parsed from zero
