@@ -104,10 +104,7 @@ namespace DigitalSignatureWrapper
                 }
                 else
                 {
-                    // Copies exactly the received bytes so the trace shows only this message.
-                    Byte[] fillArray = new Byte[byteCount];
-                    Array.Copy(inBytes, fillArray, byteCount);
-                    CustomLogger.traceSimpleLog("Mensaje JSON recibido: " + Encoding.UTF8.GetString(fillArray));
+                    CustomLogger.traceSimpleLog("Mensaje JSON recibido: " + Encoding.UTF8.GetString(inBytes));
                     inMessage = JObject.Parse(Encoding.UTF8.GetString(inBytes));
                     CustomLogger.traceSimpleLog("Mensaje JSON parseado: " + inMessage.ToString());
 
