@@ -464,9 +464,7 @@ namespace DigitalSignatureWrapper
 
         public static JObject ObjetoFiltro()
         {
-            // The COM object is cast to Filtro. If ObjetoFiltro returns another type, the cast
-            // throws.
-            return SerializeResponse((Filtro)gestp11.ObjetoFiltro());
+            return SerializeResponse(gestp11.ObjetoFiltro());
         }
 
         public static JObject ObjetoCertificado()
@@ -854,27 +852,27 @@ namespace DigitalSignatureWrapper
             JObject result = new JObject();
             // The not* flags are read through the IFiltro2 interface, because Filtro does not
             // expose them directly.
-            result.Add("notasunto", (bool)((IFiltro2)filtro).notasunto);
-            result.Add("notemisor", (bool)((IFiltro2)filtro).notemisor);
-            result.Add("notnumerodeserie", (bool)((IFiltro2)filtro).notnumerodeserie);
-            result.Add("notpolitica", (bool)((IFiltro2)filtro).notpolitica);
-            result.Add("notusodeclave", (bool)((IFiltro2)filtro).notusodeclave);
-            result.Add("notusoextendidoclave", (bool)((IFiltro2)filtro).notusoextendidoclave);
-            result.Add("notvalidodesde", (bool)((IFiltro2)filtro).notvalidodesde);
-            result.Add("notvalidohasta", (bool)((IFiltro2)filtro).notvalidohasta);
+            result.Add("notasunto", ((IFiltro2)filtro).notasunto);
+            result.Add("notemisor", ((IFiltro2)filtro).notemisor);
+            result.Add("notnumerodeserie", ((IFiltro2)filtro).notnumerodeserie);
+            result.Add("notpolitica", ((IFiltro2)filtro).notpolitica);
+            result.Add("notusodeclave", ((IFiltro2)filtro).notusodeclave);
+            result.Add("notusoextendidoclave", ((IFiltro2)filtro).notusoextendidoclave);
+            result.Add("notvalidodesde", ((IFiltro2)filtro).notvalidodesde);
+            result.Add("notvalidohasta", ((IFiltro2)filtro).notvalidohasta);
 
             // Each value is read with the argument false. The output key "numeroserie" is the one
             // that DeserializeFiltro reads.
-            result.Add("asunto", (string)filtro.get_asunto(false));
-            result.Add("emisor", (string)filtro.get_emisor(false));
-            result.Add("numeroserie", (string)filtro.get_numeroserie(false));
-            result.Add("politica", (string)filtro.get_politica(false));
+            result.Add("asunto", filtro.get_asunto(false));
+            result.Add("emisor", filtro.get_emisor(false));
+            result.Add("numeroserie", filtro.get_numeroserie(false));
+            result.Add("politica", filtro.get_politica(false));
             // The key-usage value is read through the indexer and emitted as an int, matching the
             // tipoUsoClave cast used when it is set.
             result.Add("usodeclave", (int) filtro[false]);
-            result.Add("usoextendidoclave", (string) filtro.get_usoextendidoclave(false));
-            result.Add("validodesde", (string)filtro.get_validodesde(false));
-            result.Add("validohasta", (string)filtro.get_validohasta(false));
+            result.Add("usoextendidoclave", filtro.get_usoextendidoclave(false));
+            result.Add("validodesde", filtro.get_validodesde(false));
+            result.Add("validohasta", filtro.get_validohasta(false));
             res.Add(RESULT_PARAM, result);
 
             return res;
@@ -898,18 +896,18 @@ namespace DigitalSignatureWrapper
         {
             JObject res = new JObject();
             JObject result = new JObject();
-            result.Add("asunto", (string)certificado.asunto);
-            result.Add("clavepublica", (string)certificado.clavepublica);
-            result.Add("emisor", (string)certificado.emisor);
-            result.Add("hash", (string)certificado.hash);
-            result.Add("numeroserie", (string)certificado.numeroserie);
-            result.Add("pkid", (string)certificado.pkid);
-            result.Add("politica", (string)certificado.politica);
-            result.Add("usodeclave", (int)certificado.usodeclave);
-            result.Add("usoextendidoclave", (string)certificado.usoextendidoclave);
-            result.Add("validodesde", (string)certificado.validodesde);
-            result.Add("validohasta", (string)certificado.validohasta);
-            result.Add("valorbinario", (string)certificado.valorbinario);
+            result.Add("asunto", certificado.asunto);
+            result.Add("clavepublica", certificado.clavepublica);
+            result.Add("emisor", certificado.emisor);
+            result.Add("hash", certificado.hash);
+            result.Add("numeroserie", certificado.numeroserie);
+            result.Add("pkid", certificado.pkid);
+            result.Add("politica", certificado.politica);
+            result.Add("usodeclave", certificado.usodeclave);
+            result.Add("usoextendidoclave", certificado.usoextendidoclave);
+            result.Add("validodesde", certificado.validodesde);
+            result.Add("validohasta", certificado.validohasta);
+            result.Add("valorbinario", certificado.valorbinario);
             res.Add(RESULT_PARAM, result);
 
             return res;
