@@ -885,8 +885,7 @@ namespace DigitalSignatureWrapper
 
             // This reuses the private serializer and unwraps its result, so the certificate sits
             // directly under outParams[paramName].
-            JObject certResult = SerializeResponse(cert);
-            outParam.Add(paramName, certResult[Wrapper.RESULT_PARAM]);
+            outParam.Add(paramName, SerializeResponse(cert)[RESULT_PARAM]);
             resFuncion.Add(RESULT_PARAM, res);
             resFuncion.Add(OUT_PARAMS, outParam);
             return resFuncion;
@@ -1104,8 +1103,7 @@ namespace DigitalSignatureWrapper
             Type certType = Type.GetTypeFromCLSID(new Guid("601C5A58-8AF3-45DA-B452-EECC4D4CD495")) ?? typeof(certificado);
             // The object is created through COM from its CLSID. Where there is no COM (Linux)
             // GetTypeFromCLSID gives null, and the certificado class is created instead.
-            object certObj = Activator.CreateInstance(certType);
-            certificado cert = certObj as certificado;
+            certificado cert = Activator.CreateInstance(certType) as certificado;
 
 
             cert.asunto = jCertificado["asunto"].ToString();
