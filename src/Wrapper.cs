@@ -914,29 +914,29 @@ namespace DigitalSignatureWrapper
 
         /// <summary>
         /// type selects how valor is read: "int" or "string". Any other value, including the
-        /// default, writes null without reading outParams.valor at all.
+        /// default, writes null without reading outParam1.valor at all.
         /// </summary>
-        public static JObject SerializeResponse(bool resFunction, valor outParams, string type = "null")
+        public static JObject SerializeResponse(bool resFunction, valor outParam1, string type = "null")
         {
             JObject resFuncion = new JObject();
-            JObject outParam = new JObject();
+            JObject outParams = new JObject();
 
             switch (type)
             {
                 case "int":
-                    outParam.Add("valor", (int)outParams.valor);
+                    outParams.Add("valor", (int)outParam1.valor);
                     break;
                 case "string":
-                    outParam.Add("valor", (string)outParams.valor);
+                    outParams.Add("valor", (string)outParam1.valor);
                     break;
                 case "null":
                 default:
-                    outParam.Add("valor", (string)null);
+                    outParams.Add("valor", (string)null);
                     break;
             }
 
 
-            resFuncion.Add(OUT_PARAMS, outParam);
+            resFuncion.Add(OUT_PARAMS, outParams);
             resFuncion.Add(RESULT_PARAM, resFunction);
             return resFuncion;
         }
@@ -948,23 +948,23 @@ namespace DigitalSignatureWrapper
         public static JObject SerializeResponse(valor valor, string type = "null")
         {
             JObject res = new JObject();
-            JObject outParams = new JObject();
+            JObject result = new JObject();
 
             switch (type)
             {
                 case "int":
-                    outParams.Add("valor", (int)valor.valor);
+                    result.Add("valor", (int)valor.valor);
                     break;
                 case "string":
-                    outParams.Add("valor", (string)valor.valor);
+                    result.Add("valor", (string)valor.valor);
                     break;
                 case "null":
                 default:
-                    outParams.Add("valor", (string)null);
+                    result.Add("valor", (string)null);
                     break;
             }
 
-            res.Add(RESULT_PARAM, outParams);
+            res.Add(RESULT_PARAM, result);
             return res;
         }
 
